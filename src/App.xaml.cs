@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace AudioEditorWPF;
+
+public partial class App : Application
+{
+}
