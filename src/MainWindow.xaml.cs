@@ -760,8 +760,13 @@ public partial class MainWindow : Window
                 // would start past the end of the audio.
                 var dur = doTrim ? (trimEnd - trimStart).TotalSeconds : _audioDuration.TotalSeconds;
                 // The fade-out start is counted back from the end of the exported span; for a 60 s
-                // selection with a 2 s fade-out this yields st=58.0:d=2.0.
-                filters.Add(string.Create(CultureInfo.InvariantCulture, $"afade=t=out:st={dur - fadeOutSec:F1}:d={fadeOutSec:F1}"));
+                // selection with a 2 s fade-out this yields st=58.0:d=2.0. Silence removal shortens
+                // the audio by a length only ffmpeg knows, so then the fade-out is a fade-in on the
+                // reversed stream, which ends where the audio ends.
+                if (doTrimSilence)
+                    filters.Add(string.Create(CultureInfo.InvariantCulture, $"areverse,afade=t=in:st=0:d={fadeOutSec:F1},areverse"));
+                else
+                    filters.Add(string.Create(CultureInfo.InvariantCulture, $"afade=t=out:st={dur - fadeOutSec:F1}:d={fadeOutSec:F1}"));
             }
 
             // ffmpeg rejects an empty -af value, so the pass-through "anull" filter stands in when
@@ -1135,6 +1140,8 @@ public partial class MainWindow : Window
         _isDark = !_isDark;
         ApplyTheme();
         SaveSettings();
+        // The waveform bitmap has the theme's background baked in, so it is redrawn.
+        if (!string.IsNullOrEmpty(_inputPath)) _ = DrawWaveformAsync(_inputPath);
     }
 
     private void ApplyTheme()
