@@ -391,7 +391,7 @@ public partial class MainWindow : Window
             // Only the duration and sample rate are kept, and the reader is disposed at once.
             var (dur, sampleRate) = await Task.Run(() =>
             {
-                using var r = new NAudio.Wave.MediaFoundationReader(path);
+                using var r = new MediaFoundationReader(path);
                 return (r.TotalTime, r.WaveFormat.SampleRate);
             });
 
@@ -514,7 +514,7 @@ public partial class MainWindow : Window
             }
         }
 
-        wb.WritePixels(new System.Windows.Int32Rect(0, 0, w, h), pixels, w * 4, 0);
+        wb.WritePixels(new Int32Rect(0, 0, w, h), pixels, w * 4, 0);
         // Freezing makes the bitmap immutable, so WPF can use it without change tracking.
         wb.Freeze();
         waveformImage.Source = wb;
@@ -689,7 +689,7 @@ public partial class MainWindow : Window
         // Quotes are stripped from the path because it is embedded in a quoted /select argument to
         // explorer.
         if (!string.IsNullOrEmpty(_lastOutputPath) && File.Exists(_lastOutputPath))
-            System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{_lastOutputPath.Replace("\"", "")}\"");
+            Process.Start("explorer.exe", $"/select,\"{_lastOutputPath.Replace("\"", "")}\"");
     }
 
     private async Task PerformExportAsync(string outputPath, string ext)
@@ -738,7 +738,7 @@ public partial class MainWindow : Window
             }
 
             // Build audio filter chain using ffmpeg audio filters
-            var filters = new System.Collections.Generic.List<string>();
+            var filters = new List<string>();
 
             // Filters run in list order: silence is removed first, then denoising, gain, loudness
             // normalisation, and finally the fades, so the fades shape the level that is actually
@@ -893,7 +893,7 @@ public partial class MainWindow : Window
 
     private void BtnManageLicense_Click(object sender, RoutedEventArgs e)
     {
-        if (System.Windows.MessageBox.Show(T("deact_confirm"), T("deact_title"),
+        if (MessageBox.Show(T("deact_confirm"), T("deact_title"),
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
         {
             // A failed delete is ignored and the UI still refreshes; whether Pro stays active then
@@ -921,7 +921,7 @@ public partial class MainWindow : Window
         catch { }
         // The OS reports Czech as "cs", while this program's code for it is "cz", so it is mapped
         // here. Any unlisted language defaults to Slovak.
-        var sys = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLower();
+        var sys = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLower();
         if (sys == "de") return "de";
         if (sys == "cs") return "cz";
         if (sys == "en") return "en";
@@ -997,7 +997,7 @@ public partial class MainWindow : Window
         var active = new SolidColorBrush(Color.FromRgb(0xDB, 0x27, 0x77));
         var white  = Brushes.White;
         var transp = Brushes.Transparent;
-        var fg     = (Brush)System.Windows.Application.Current.Resources["ThemeSubtitle"];
+        var fg     = (Brush)Application.Current.Resources["ThemeSubtitle"];
         var bdrAct = new SolidColorBrush(Color.FromArgb(0x50, 0xF9, 0xA8, 0xD4));
         var thin   = new Thickness(1);
 
@@ -1152,10 +1152,10 @@ public partial class MainWindow : Window
         };
         // Clearing the merged dictionaries before adding the new theme leaves exactly one theme
         // loaded, so DynamicResource lookups resolve to it.
-        System.Windows.Application.Current.Resources.MergedDictionaries.Clear();
-        System.Windows.Application.Current.Resources.MergedDictionaries.Add(dict);
+        Application.Current.Resources.MergedDictionaries.Clear();
+        Application.Current.Resources.MergedDictionaries.Add(dict);
         // The icon comes from the theme file, so each theme supplies its own toggle glyph.
-        btnTheme.Content = (string)System.Windows.Application.Current.Resources["ThemeIcon"];
+        btnTheme.Content = (string)Application.Current.Resources["ThemeIcon"];
         UpdateLangButtons();
     }
 
