@@ -436,7 +436,7 @@ public partial class MainWindow : Window
         UpdateWaveformOverlays();
     }
 
-    // ── Waveform (NAudio PCM peaks → WritableBitmap) ──────────────────────────
+    // ── Waveform (NAudio PCM peaks → WriteableBitmap) ─────────────────────────
 
     private async Task DrawWaveformAsync(string path)
     {
@@ -457,10 +457,10 @@ public partial class MainWindow : Window
                 int  ch            = reader.WaveFormat.Channels;
                 // The total is in interleaved samples rather than frames: seconds × rate ×
                 // channels. For example, 10 s at 44100 Hz stereo gives 882000.
-                var  totalFrames   = (long)(reader.TotalTime.TotalSeconds * reader.WaveFormat.SampleRate) * ch;
+                var  totalSamples  = (long)(reader.TotalTime.TotalSeconds * reader.WaveFormat.SampleRate) * ch;
                 // Each bin needs at least one sample per channel; for very short files this keeps
                 // the divisor from producing zero.
-                int  samplesPerBin = (int)Math.Max(ch, totalFrames / w);
+                int  samplesPerBin = (int)Math.Max(ch, totalSamples / w);
                 // Rounding down to a whole multiple of the channel count keeps every read aligned
                 // to frame boundaries, so channels never swap positions between bins.
                 samplesPerBin      = (samplesPerBin / ch) * ch;
