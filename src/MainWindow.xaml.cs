@@ -482,12 +482,11 @@ public partial class MainWindow : Window
         catch { return; }
 
         // Kreslíme do WriteableBitmap (farba nezávislá od XAML binding engine)
-        bool dark = _isDark;
         var wb = new WriteableBitmap(w, h, 96, 96, PixelFormats.Bgra32, null);
         // Bgra32 uses four bytes per pixel in B, G, R, A order, which is why the colour bytes
         // below are written reversed from the usual RGB notation.
         var pixels = new byte[w * h * 4];
-        byte bgVal = dark ? (byte)0x1F : (byte)0xFF;
+        byte bgVal = _isDark ? (byte)0x1F : (byte)0xFF;
         for (int p = 0; p < pixels.Length; p += 4)
         {
             pixels[p]     = bgVal;   // B
